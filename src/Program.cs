@@ -9,8 +9,6 @@ namespace MineFen
         [STAThread]
         private static void Main()
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             Config cfg;
             try
             {

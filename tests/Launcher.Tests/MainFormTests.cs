@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using MineFen;
@@ -82,6 +83,39 @@ namespace Launcher.Tests
         {
             string dir = Temp.Folder();
             Assert.Contains("仙途", NoticeHtml.BuildEmpty(Config.Load(Path.Combine(dir, "game_client.ini"))));
+        }
+
+        [Fact]
+        public void ServiceButtonShowsThePictureFromThePak()
+        {
+            string dir = Temp.Folder();
+            Directory.CreateDirectory(Path.Combine(dir, "pack", "ui_texture"));
+            File.WriteAllBytes(Path.Combine(dir, "pack", "ui_texture", "wx_logo1.dds"), PakAndDdsTests.TinyDds());
+            PakMerger.Merge(Path.Combine(dir, "game_client.pak"), Path.Combine(dir, "pack"), null);
+            Config cfg;
+            using (MainForm form = Open(dir, out cfg))
+            {
+                Rectangle service = ((Rectangle[])Temp.Field("menuRects").GetValue(form))[3];
+                Temp.Call(form, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, service.X + 5, service.Y + 5, 0));
+                Form popup = Assert.Single(form.OwnedForms);
+                Assert.Equal(new Size(180, 90), popup.Controls.OfType<PictureBox>().Single().Size);
+                Temp.Call(popup.Controls.OfType<Label>().Single(), "OnClick", EventArgs.Empty);
+                Assert.True(popup.IsDisposed);
+            }
+        }
+
+        [Fact]
+        public void DragOnTheBackgroundKeepsTheWindowAndEscapeClosesIt()
+        {
+            Config cfg;
+            using (MainForm form = Open(Temp.Folder(), out cfg))
+            {
+                // Goes to user32's ReleaseCapture and SendMessage (on Linux, stubs/user32.c).
+                Temp.Call(form, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 100, 300, 0));
+                Assert.False((bool)Temp.Field("closing").GetValue(form));
+                Temp.Call(form, "OnKeyDown", form, new KeyEventArgs(Keys.Escape));
+                Assert.True((bool)Temp.Field("closing").GetValue(form));
+            }
         }
 
         [Fact]

@@ -43,10 +43,9 @@ namespace Launcher.Tests
             Assert.Empty(PakReader.GetMd5Map(pak));
         }
 
-        [Fact]
-        public void DdsLoadGivesSizeAndColours()
+        /// <summary>A 2x1 uncompressed 32-bit DDS: blue, then half-transparent red (BGRA in the file).</summary>
+        internal static byte[] TinyDds()
         {
-            // A 2x1 uncompressed 32-bit DDS: blue then half-transparent red (BGRA in the file).
             byte[] dds = new byte[128 + 8];
             Encoding.ASCII.GetBytes("DDS ").CopyTo(dds, 0);
             int[] header = { 124, 0x100F, 1, 2, 8, 0, 1 };
@@ -55,8 +54,13 @@ namespace Launcher.Tests
             for (int i = 0; i < format.Length; i++) BitConverter.GetBytes(format[i]).CopyTo(dds, 76 + i * 4);
             BitConverter.GetBytes(0x1000).CopyTo(dds, 108);
             new byte[] { 255, 0, 0, 255, 0, 0, 255, 128 }.CopyTo(dds, 128);
+            return dds;
+        }
 
-            using (Bitmap img = (Bitmap)Dds.Load(dds))
+        [Fact]
+        public void DdsLoadGivesSizeAndColours()
+        {
+            using (Bitmap img = (Bitmap)Dds.Load(TinyDds()))
             {
                 Assert.Equal(new Size(2, 1), img.Size);
                 Assert.Equal(Color.FromArgb(255, 0, 0, 255), img.GetPixel(0, 0));
