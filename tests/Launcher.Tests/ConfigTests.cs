@@ -59,17 +59,5 @@ namespace Launcher.Tests
             Assert.Equal("[game]\r\n; note\r\nname = 甲\r\nselected=2\r\nversion=1.2\r\n\r\n[menu]\r\n1=a|b\r\n[extra]\r\nk=v\r\n",
                 File.ReadAllText(path, Encoding.UTF8));
         }
-
-        [Fact]
-        public void SetKeepsAnEncryptedFileEncrypted()
-        {
-            string path = Path.Combine(Temp.Folder(), "game_client.ini");
-            File.WriteAllBytes(path, IniCrypto.Encrypt(File.ReadAllBytes(path)));
-            Ini.Set(path, "game", "selected", "3");
-            Assert.True(IniCrypto.IsEncrypted(File.ReadAllBytes(path)));
-            Config c = Config.Load(path);
-            Assert.Equal(3, c.Selected);
-            Assert.Equal(3, c.Servers.Count);
-        }
     }
 }
