@@ -98,7 +98,6 @@ namespace MineFen
                 }
                 finally
                 {
-                    speedKb = 0;
                     if (Directory.Exists(work)) Directory.Delete(work, true);
                 }
             }
