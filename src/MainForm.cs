@@ -145,9 +145,9 @@ namespace MineFen {
             try {
                 Assembly asm = Assembly.GetExecutingAssembly();
                 using (Stream s = asm.GetManifestResourceStream(asm.GetName().Name + "." + name))
-                    if (s != null) return Image.FromStream(s);
+                    if (s != null) using (Image img = Image.FromStream(s)) return new Bitmap(img);
                 using (Stream s = asm.GetManifestResourceStream(name))
-                    if (s != null) return Image.FromStream(s);
+                    if (s != null) using (Image img = Image.FromStream(s)) return new Bitmap(img);
             } catch { }
             return null;
         }
@@ -165,9 +165,9 @@ namespace MineFen {
                 Assembly asm = Assembly.GetExecutingAssembly();
                 string res = asm.GetName().Name + "." + name;
                 using (Stream s = asm.GetManifestResourceStream(res))
-                    if (s != null) return Image.FromStream(s);
+                    if (s != null) using (Image img = Image.FromStream(s)) return new Bitmap(img);
                 using (Stream s = asm.GetManifestResourceStream(name))
-                    if (s != null) return Image.FromStream(s);
+                    if (s != null) using (Image img = Image.FromStream(s)) return new Bitmap(img);
             } catch { }
             return null;
         }
@@ -510,6 +510,8 @@ namespace MineFen {
                 }
             }
 
+            sf.Dispose();
+
             // 中部公告 + 服务器面板
             DrawNoticePanel(g);
             DrawServerPanel(g);
@@ -601,6 +603,7 @@ namespace MineFen {
             }
 
             // 选中服务器信息（底部）
+            if (cfg.Selected < 1 || cfg.Selected > cfg.Servers.Count) { stf.Dispose(); return; }
             ServerDef sel = cfg.Servers[cfg.Selected - 1];
             using (Pen p = new Pen(Color.FromArgb(60, Ui.Gold), 1))
                 g.DrawLine(p, serverRect.Left + 10, serverRect.Bottom - 38, serverRect.Right - 10, serverRect.Bottom - 38);
@@ -704,6 +707,7 @@ namespace MineFen {
                         new Rectangle(16, 429, 200, 12), vsf);
             }
             vsf.Dispose();
+            sf.Dispose();
 
             DrawEnterButton(g);
         }

@@ -266,17 +266,17 @@ namespace MineFen
                     w.Write(indexOffset);
                     w.Flush();
                 }
-                // Closes the old package before Verify, so that File.Delete below can remove it.
+                // Closes the old package before Verify, so that File.Replace below can replace it.
                 if (oldS != null)
                 {
                     oldS.Close();
                     oldS = null;
                 }
                 Verify(tmpPak, entries, offsets, indexOffset, productBytes.Length);
-                // On .NET Framework File.Move does not overwrite an existing file, so the old
-                // package is deleted first.
-                if (File.Exists(pakPath)) File.Delete(pakPath);
-                File.Move(tmpPak, pakPath);
+                // On .NET Framework File.Move does not overwrite an existing file. File.Replace
+                // swaps in the new package in one step, so a failed swap leaves the original.
+                if (File.Exists(pakPath)) File.Replace(tmpPak, pakPath, null);
+                else File.Move(tmpPak, pakPath);
                 if (progress != null) progress(100);
             }
             finally

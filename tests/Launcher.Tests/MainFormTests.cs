@@ -79,6 +79,19 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void WindowWithoutServersStillPaints()
+        {
+            string dir = Temp.Folder();
+            string ini = Path.Combine(dir, "game_client.ini");
+            File.WriteAllText(ini, File.ReadAllText(ini).Split(new[] { "[server]" }, StringSplitOptions.None)[0]);
+            Config cfg;
+            using (MainForm form = Open(dir, out cfg))
+            using (Bitmap b = new Bitmap(800, 450))
+                form.DrawToBitmap(b, new Rectangle(0, 0, 800, 450));
+            Assert.Empty(cfg.Servers);
+        }
+
+        [Fact]
         public void EmptyNoticeCarriesTheGameName()
         {
             string dir = Temp.Folder();
