@@ -19,7 +19,7 @@ namespace MineFen {
     sealed class MainForm : Form {
         Config cfg;
         string baseDir;
-        Image bg, archer;
+        Image bg, hero;
         /// <summary>
         /// Client-pixel coordinates that assume the fixed 800x450 client area set in the
         /// constructor.
@@ -91,7 +91,7 @@ namespace MineFen {
 
             // 内嵌背景与人物图
             bg = LoadEmbeddedImage("bg_immortal.jpg");
-            archer = LoadEmbeddedImage("hero_yujian_cut.png");
+            hero = LoadEmbeddedImage("hero_yujian_cut.png");
 
             // Needs cfg.Menus and cfg.Servers to be set, because button and row counts come from
             // them.
@@ -373,12 +373,12 @@ namespace MineFen {
         }
 
         void DrawHero(Graphics g) {
-            if (archer == null) return;
+            if (hero == null) return;
             int ph = 500;
             // Scales the hero to 500 px tall while keeping its aspect. For example a 400x800 image
             // gives pw = 250. Top = 448 - 500 - 30 = -82, so the image overhangs the top and left
             // edges.
-            int pw = archer.Width * ph / archer.Height;
+            int pw = hero.Width * ph / hero.Height;
             Rectangle r = new Rectangle(-75, 448 - ph - 30, pw, ph);
             using (GraphicsPath path = new GraphicsPath()) {
                 path.AddEllipse(r.Left + pw / 2 - pw * 3 / 5, r.Top + ph / 9, pw * 6 / 5, ph * 3 / 4);
@@ -396,7 +396,7 @@ namespace MineFen {
                     g.FillPath(pb, path);
                 }
             }
-            g.DrawImage(archer, r, 0, 0, archer.Width, archer.Height, GraphicsUnit.Pixel);
+            g.DrawImage(hero, r, 0, 0, hero.Width, hero.Height, GraphicsUnit.Pixel);
             // 底部脚光
             using (GraphicsPath path = new GraphicsPath()) {
                 path.AddEllipse(r.Left + pw / 2 - 118, r.Bottom - 30, 236, 38);
