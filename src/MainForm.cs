@@ -642,10 +642,10 @@ namespace MineFen {
             sf.Alignment = StringAlignment.Near;
 
             // 状态文字放在进度条左侧
-            string status1 = progress >= 100 ? "更新完成" : "正在更新";
+            string statusText = progress >= 100 ? "更新完成" : "正在更新";
             using (Font f = Ui.F(Ui.Kai, 13f)) {
                 using (SolidBrush sb = new SolidBrush(progress >= 100 ? Color.FromArgb(200, 255, 215, 160) : Ui.TextDim))
-                    g.DrawString(status1, f, sb, new Rectangle(bottomRect.Left, bottomRect.Top + 14, 84, 20), sf);
+                    g.DrawString(statusText, f, sb, new Rectangle(bottomRect.Left, bottomRect.Top + 14, 84, 20), sf);
             }
             // 进度条槽 + 金框
             using (SolidBrush track = new SolidBrush(Color.FromArgb(150, 0, 0, 0)))
