@@ -481,8 +481,7 @@ namespace MineFen {
                 using (GraphicsPath path = Ui.Notch(r2, 7)) {
                     Color top = hot ? Color.FromArgb(180, 90, 35) : Color.FromArgb(72, 32, 14);
                     Color bot = hot ? Color.FromArgb(50, 20, 8) : Color.FromArgb(32, 14, 8);
-                    using (LinearGradientBrush gb = new LinearGradientBrush(
-                               new Rectangle(r2.X, r2.Y, r2.Width, r2.Height), top, bot, 90)) {
+                    using (LinearGradientBrush gb = new LinearGradientBrush(r2, top, bot, 90)) {
                         g.FillPath(gb, path);
                     }
                     if (hot) {
@@ -722,8 +721,7 @@ namespace MineFen {
                     using (SolidBrush b = new SolidBrush(Color.FromArgb(120, 90, 90, 90))) g.FillPath(b, path);
                     using (Pen p = new Pen(Color.FromArgb(120, 130, 130, 130), 1)) g.DrawPath(p, path);
                 } else {
-                    using (LinearGradientBrush gb = new LinearGradientBrush(
-                               new Rectangle(r.X, r.Y, r.Width, r.Height),
+                    using (LinearGradientBrush gb = new LinearGradientBrush(r,
                                Color.FromArgb(255, 225, 170), Color.FromArgb(150, 60, 20), 45)) {
                         ColorBlend blend = new ColorBlend(4);
                         blend.Colors = new Color[] {
