@@ -1119,14 +1119,14 @@ namespace MineFen {
                 Type t = Type.GetTypeFromProgID("WScript.Shell");
                 if (t == null) return;
                 object shell = Activator.CreateInstance(t);
-                object sc = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+                object sc = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
                 Type tsc = sc.GetType();
-                tsc.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Application.ExecutablePath });
-                tsc.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(Application.ExecutablePath) });
+                tsc.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] { Application.ExecutablePath });
+                tsc.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] { Path.GetDirectoryName(Application.ExecutablePath) });
                 // ",0" selects the first icon in the exe.
-                tsc.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Application.ExecutablePath + ",0" });
-                tsc.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { cfg.GameName });
-                tsc.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
+                tsc.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] { Application.ExecutablePath + ",0" });
+                tsc.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] { cfg.GameName });
+                tsc.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
                 Marshal.ReleaseComObject(sc);
                 Marshal.ReleaseComObject(shell);
             } catch { }
