@@ -83,13 +83,13 @@ namespace MineFen
                     int n;
                     while ((n = cs.Read(b, 0, b.Length)) > 0) outS.Write(b, 0, n);
                     byte[] cipher = outS.ToArray();
-                    byte[] all = new byte[23];
-                    for (int i = 0; i < 6; i++) all[i] = (byte)Magic[i];
-                    all[6] = Version;
-                    Buffer.BlockCopy(iv, 0, all, 7, 16);
-                    byte[] full = new byte[all.Length + cipher.Length];
-                    Buffer.BlockCopy(all, 0, full, 0, all.Length);
-                    Buffer.BlockCopy(cipher, 0, full, all.Length, cipher.Length);
+                    byte[] prefix = new byte[23];
+                    for (int i = 0; i < 6; i++) prefix[i] = (byte)Magic[i];
+                    prefix[6] = Version;
+                    Buffer.BlockCopy(iv, 0, prefix, 7, 16);
+                    byte[] full = new byte[prefix.Length + cipher.Length];
+                    Buffer.BlockCopy(prefix, 0, full, 0, prefix.Length);
+                    Buffer.BlockCopy(cipher, 0, full, prefix.Length, cipher.Length);
                     return full;
                 }
             }
